@@ -2,7 +2,6 @@
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Content;
-using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Media;
@@ -258,7 +257,7 @@ namespace WaterTest
             water.DrawToRenderTargets();
 
             GraphicsDevice.SetRenderTarget(waterTarget);
-            GraphicsDevice.Clear(Color.TransparentBlack);
+            GraphicsDevice.Clear(Color.Transparent);
             water.Draw();
 
             // The light-shaft passes run at quarter resolution; scene1 and scene2 are ping-ponged,
