@@ -16,6 +16,7 @@ namespace WaterTest
         const float Gravity = 0.3f;
         const float SplashStrength = 6f;
         static readonly Random random = new Random();
+        static readonly Color waterColor = new Color(90, 190, 255);
 
         public float Tension = 0.025f;
         public float Dampening = 0.025f;
@@ -31,7 +32,7 @@ namespace WaterTest
 
         float restHeight = Game1.screenH * 0.6f;
         float[] heights = new float[(int)(Game1.screenW / SpringSpacing) + 1];
-        float[] speeds = new float[(int)(Game1.screenW / SpringSpacing) + 1];
+        float[] speeds, pulls;
         List<(Vector2 Position, Vector2 Velocity)> droplets = new List<(Vector2 Position, Vector2 Velocity)>();
 
         public Water(GraphicsDevice device, QuadBatch quadBatch, RenderTarget2D metaballTarget,
@@ -54,6 +55,8 @@ namespace WaterTest
                 Projection = Matrix.CreateOrthographicOffCenter(0, Game1.screenW, Game1.screenH, 0, 0, 1)
             };
             Array.Fill(heights, restHeight);
+            speeds = new float[heights.Length];
+            pulls = new float[heights.Length - 1];
         }
 
         public void Update()
@@ -65,7 +68,6 @@ namespace WaterTest
             }
             // Neighbouring springs pull each other by Spread times their height difference, so a wave
             // travels both ways.
-            float[] pulls = new float[heights.Length - 1];
             for (int pass = 0; pass < SpreadPasses; pass++)
             {
                 for (int i = 0; i < pulls.Length; i++)
@@ -128,14 +130,14 @@ namespace WaterTest
             device.SetRenderTarget(particleTarget);
             device.Clear(Color.Transparent);
             spriteBatch.Begin(SpriteSortMode.Deferred, BlendState.AlphaBlend, null, null, null, alphaTest);
-            spriteBatch.Draw(metaballTarget, Vector2.Zero, new Color(90, 190, 255) * 0.8f);
+            spriteBatch.Draw(metaballTarget, Vector2.Zero, waterColor * 0.8f);
             spriteBatch.End();
         }
 
         // The water's body, lighter at the surface, its edge, then the droplets.
         public void Draw()
         {
-            Color surfaceColor = new Color(90, 190, 255) * 0.55f;
+            Color surfaceColor = waterColor * 0.55f;
             Color bottomColor = new Color(10, 50, 140) * 0.85f;
             for (int i = 0; i < heights.Length - 1; i++)
             {

@@ -41,9 +41,10 @@ namespace WaterTest.Tests
         static void Frames(int count) => OnGameThread(() =>
         {
             object platform = typeof(Game).GetField("Platform", Hidden).GetValue(game);
+            MethodInfo sdlRunLoop = platform.GetType().GetMethod("SdlRunLoop", Hidden);
             for (int i = 0; i < count; i++)
             {
-                platform.GetType().GetMethod("SdlRunLoop", Hidden).Invoke(platform, null);
+                sdlRunLoop.Invoke(platform, null);
                 game.RunOneFrame();
             }
             return 0;
