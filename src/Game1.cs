@@ -189,7 +189,6 @@ namespace WaterTest
             lkb = kb;
             lgp = gp;
             lms = ms;
-            lgp = gp;
             kb = Keyboard.GetState();
             ms = Mouse.GetState();
             gp = GamePad.GetState(PlayerIndex.One);
